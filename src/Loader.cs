@@ -42,7 +42,7 @@ namespace MiniLoader
 
                 Console.Write("Téléchargement...");
 
-                Uri uri = new Uri("https://dl.google.com/android/repository/platform-tools-latest-windows.zip");
+                Uri uri = new Uri(Environment.GetEnvironmentVariable("PLATFORM_TOOLS_URL") ?? "https://dl.google.com/android/repository/platform-tools-latest-windows.zip");
                 HttpClient httpClient = new HttpClient();
                 HttpResponseMessage response = httpClient.GetAsync(uri).Result;
                 var unzipTask = response.Content.ReadAsStreamAsync();
@@ -95,7 +95,8 @@ namespace MiniLoader
 
             Console.Write("Recherche de mise à jour...");
             
-            var data = LoadJSON("https://updates.example/loader.php?v=65535");
+            String updatesUrl = Environment.GetEnvironmentVariable("UPDATES_URL") ?? "https://updates.example/";
+            var data = LoadJSON(updatesUrl + "loader.php?v=65535");
 
             Dictionary<string, string> toDownload = new Dictionary<string, string>();
 
@@ -126,7 +127,7 @@ namespace MiniLoader
 
                 if(!File.Exists(tempFolder + package.app_package) && !toDownload.ContainsKey(tempFolder + package.app_package))
                 {
-                    toDownload.Add(tempFolder + package.app_package, "https://updates.example/files/" + package.app_package);
+                    toDownload.Add(tempFolder + package.app_package, updatesUrl + "files/" + package.app_package);
                 }
             }
 
