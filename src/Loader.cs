@@ -67,7 +67,7 @@ namespace MiniLoader
                                 Directory.CreateDirectory(directoryname);
                             }
 
-                            var fileStream = File.OpenWrite(filename);
+                            var fileStream = File.Create(filename);
                             var archiveEntryStream = zipItem.Open();
                             archiveEntryStream.CopyTo(fileStream);
 
@@ -78,7 +78,7 @@ namespace MiniLoader
 
                     Print("OK\n", ConsoleColor.Green);
                 }
-                catch (DirectoryNotFoundException e)
+                catch (Exception e) when (e is DirectoryNotFoundException || e is InvalidDataException)
                 {
                     Print("Erreur\n", ConsoleColor.Red);
                     Console.WriteLine(e.Message);
@@ -97,6 +97,12 @@ namespace MiniLoader
             
             String updatesUrl = Environment.GetEnvironmentVariable("UPDATES_URL") ?? "https://updates.example/";
             var data = LoadJSON(updatesUrl + "loader.php?v=65535");
+
+            if (data == null)
+            {
+                Console.WriteLine();
+                Program.Exit();
+            }
 
             Dictionary<string, string> toDownload = new Dictionary<string, string>();
 

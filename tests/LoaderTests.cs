@@ -51,7 +51,7 @@ namespace MiniLoader.Tests
         }
 
         // Runs MiniLoader.exe under Mono as the README's start does, with its input closed.
-        string Run()
+        string Run(string updates = null)
         {
             var start = new ProcessStartInfo("mono", Path.Combine(Server.Root, "src", "bin", "Debug", "net48", "MiniLoader.exe"))
             {
@@ -64,7 +64,7 @@ namespace MiniLoader.Tests
             start.Environment["TMPDIR"] = temp;
             start.Environment["ADB_DEVICES"] = headsets;
             start.Environment["PLATFORM_TOOLS_URL"] = url + "platform-tools-latest-windows.zip";
-            start.Environment["UPDATES_URL"] = url;
+            start.Environment["UPDATES_URL"] = updates ?? url;
 
             using var process = Process.Start(start);
             process.StandardInput.Close();
@@ -106,6 +106,18 @@ namespace MiniLoader.Tests
                 Assert.True(File.Exists(Path.Combine(Loader360, package.GetProperty("app_package").GetString())));
             }
             Assert.Equal("local", File.ReadAllText(Path.Combine(Loader360, "loader-pico4.apk")));
+        }
+
+        [Fact]
+        public void Updates_ServerFails_ErrorShownAndEndsWithoutInstalling()
+        {
+            Plug("HS001", "Quest_2");
+
+            string output = Run("http://127.0.0.1:" + server.Port + "/missing/");
+
+            Assert.Contains("Recherche de mise à jour...Une erreur est survenue !\n", output);
+            Assert.DoesNotContain("Installation sur", output);
+            Assert.Equal(new[] { "model" }, Installed("HS001"));
         }
 
         [Fact]
