@@ -225,17 +225,14 @@ namespace MiniLoader
 
         public dynamic LoadJSON(String url)
         {
-            HttpWebRequest wrGETURL;
-            wrGETURL = (HttpWebRequest)WebRequest.Create(url);
-
-            return JSONRequest(wrGETURL);
+            return JSONRequest(WebRequest.Create(url));
         }
 
         private dynamic JSONRequest(WebRequest request, bool showErrors = true)
         {
             try
             {
-                HttpWebResponse myResponse = (HttpWebResponse)request.GetResponse();
+                WebResponse myResponse = request.GetResponse();
                 Stream responseStream = myResponse.GetResponseStream();
                 StreamReader sr = new StreamReader(responseStream);
                 String strResult = sr.ReadToEnd();
