@@ -89,7 +89,7 @@ namespace MiniLoader
             Console.Write("Démarrage de ADB...");
 
             AdbServer adbServer = new AdbServer();
-            var result = adbServer.StartServer(tempFolder + "platform-tools\\adb.exe", restartServerIfNewer: true);
+            adbServer.StartServer(tempFolder + "platform-tools\\adb.exe", restartServerIfNewer: true);
 
             Print("OK\n", ConsoleColor.Green);
 
@@ -187,8 +187,8 @@ namespace MiniLoader
                     {
                         try
                         {
-                            PackageManager _packageManager = new PackageManager(client, device, true);
-                            _packageManager.InstallPackage(tempFolder + package, true);
+                            PackageManager packageManager = new PackageManager(client, device, true);
+                            packageManager.InstallPackage(tempFolder + package, true);
 
                             Print("OK\n", ConsoleColor.Green);
                         }
